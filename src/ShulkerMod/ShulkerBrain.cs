@@ -328,7 +328,7 @@ namespace ShulkerMod
         void Burst(Vector3 at)
         {
             for (int i = 0; i < 12; i++)
-                ShulkerParticle.Spawn(at, SortingLayer, span: 0.7f, life: 1.5f, order: i % 2 == 0 ? 49 : 51);
+                ShulkerParticle.Spawn(at, SortingLayer, spread: 0.7f, lifetime: 1.5f, order: i % 2 == 0 ? 49 : 51);
         }
 
         bool TryFindSpot(System.Random rnd, out Vector3 pos, out Quaternion rot)
