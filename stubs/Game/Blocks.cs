@@ -66,6 +66,13 @@ public class Placeable : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ToPlaceMode() { InPlayMode = false; }
+
+    /// <summary>Stand-in only: lists a placement checker (the stock factory builds with it).</summary>
+    internal void AddPlacementCheck(CheckColliding check)
+    {
+        PlacementCollidersNew.Add(check);
+        AllColliderControls.Add(check);
+    }
 }
 
 public class PlaceableMetadata : MonoBehaviour

@@ -23,7 +23,7 @@ namespace UnityEngine
 
     public class Collider2D : Behaviour
     {
-        public bool isTrigger { get; set; }
+        public bool isTrigger;
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
 
         /// <summary>A plain collider is a point at its object.</summary>
@@ -42,8 +42,8 @@ namespace UnityEngine
 
     public class BoxCollider2D : Collider2D
     {
-        public Vector2 size { get; set; } = Vector2.one;
-        public Vector2 offset { get; set; }
+        public Vector2 size = Vector2.one;
+        public Vector2 offset;
 
         /// <summary>The world box around the four transformed corners.</summary>
         public override Bounds bounds
@@ -64,9 +64,9 @@ namespace UnityEngine
     public class Rigidbody2D : Component
     {
         public Vector2 velocity { get; set; }
-        public float gravityScale { get; set; } = 1f;
-        public bool simulated { get; set; } = true;
-        public CollisionDetectionMode2D collisionDetectionMode { get; set; }
+        public float gravityScale = 1f;
+        public bool simulated = true;
+        public CollisionDetectionMode2D collisionDetectionMode;
 
         public Vector2 position
         {
