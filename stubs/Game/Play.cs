@@ -32,7 +32,7 @@ public class Character : NetworkBehaviour
     Modifiers.GravityType gravity;
 
     void Awake() { rb = GetComponent<Rigidbody2D>(); }
-    void FixedUpdate() { if (!Dead) fullUpdate(); }
+    void FixedUpdate() { fullUpdate(); }
 
     public void ForceGravity(Modifiers.GravityType type) { gravity = type; }
     public void SetForcedGravityMultiplier(float multiplier) { forcedGravityMultiplier = multiplier; }
@@ -58,7 +58,7 @@ public class Character : NetworkBehaviour
     public void fullUpdate()
     {
         if (!rb) return;
-        float dt = Time.fixedDeltaTime, input = Mathf.Clamp(rightInput - leftInput, -1f, 1f);
+        float dt = Time.fixedDeltaTime, input = Dead ? 0f : Mathf.Clamp(rightInput - leftInput, -1f, 1f);
         var v = rb.velocity;
         if (input != 0) v.x = Mathf.MoveTowards(v.x, input * RunSpeed, Acceleration * dt);
         else if (Grounded) v.x = Mathf.MoveTowards(v.x, 0f, Friction * dt);
