@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace ShulkerMod.Tests;
+
+public class LoadTests
+{
+    [Fact] // J1
+    public void Load_BindsSettingsReadingEditedValues_LoadsArtAndSounds_AppliesEveryPatch()
+    {
+        string log = Host.Log;
+        var cfg = File.ReadAllText(Path.Combine(Host.Root, "config", "uch.shulkermod.cfg"));
+        foreach (var key in new[] { "BlockSizeUnits = 1", "BulletSpeed = 5", "BulletTurnRateDegrees = 120",
+                     "BulletLifetime = 8", "BulletHoming = true", "WriteProbe = true", "Volume = 0.8" })
+            Assert.Contains(key, cfg);
+        Assert.Equal(5f, Plugin.BulletSpeed.Value); // edited in the file before the start
+        Assert.Contains("Totally Normal Mod 0.1.19 loaded", log);
+        Assert.Contains("Art: custom shell", log);
+        Assert.Contains("Sounds: shoot x1, hit x1", log);
+        var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n);
+        Assert.Equal(new[] { "AnimalCannon.OnProjectileEnterTrigger", "AnimalCannon.ShootProjectile",
+            "BlockGroup.GetItemFilterWeight", "Character.fullUpdate", "HockeyShooter.ShowProjectileTrigger",
+            "InventoryPage.displayContent", "PartyBox.ChoosePieces", "Placeable.ToPlaceMode", "Placeable.ToPlayMode",
+            "PlaceableMetadataList.Awake", "Projectile.OnTriggerEnter2D", "TabletBlockList.Initialize" }, patched);
+    }
+
+    [Fact] // J3
+    public void Probe_ListsEveryPrefabWithChecksGuidesAndCollider_NoneWhenSwitchedOff()
+    {
+        var probe = Path.Combine(Host.PluginDir, "probe.txt");
+        var list = Host.NewRound();
+        var text = File.ReadAllText(probe);
+        foreach (var go in list.allBlockPrefabs.Where(g => g.name != "Shulker"))
+            Assert.Contains("] " + go.name + " | Placeable name=" + go.name, text);
+        Assert.Contains("check 'GroundSensor' req=True", text);
+        Assert.Contains("guide '", text);
+        Assert.Contains("collider BoxCollider2D size=(1.00, 1.00, 0.00)", text);
+
+        File.Delete(probe);
+        Plugin.WriteProbe.Value = false;
+        try { Host.NewRound(); }
+        finally { Plugin.WriteProbe.Value = true; }
+        Assert.False(File.Exists(probe));
+    }
+
+    static short[] Played(int samples)
+    {
+        for (int i = 0; i < 100; i++, Thread.Sleep(20))
+            foreach (var f in Directory.GetFiles(Host.SoundOut).OrderBy(f => f))
+            {
+                var bytes = File.ReadAllBytes(f);
+                if (bytes.Length != 44 + samples * 2) continue;
+                File.Delete(f);
+                return Enumerable.Range(0, samples).Select(k => BitConverter.ToInt16(bytes, 44 + 2 * k)).ToArray();
+            }
+        return null;
+    }
+
+    [Fact] // J14
+    public void Sounds_PlayThroughWaveOutAtGainTimesVolume_PopFallsBackToHit_Non16BitSkipped()
+    {
+        foreach (var f in Directory.GetFiles(Host.SoundOut)) File.Delete(f);
+        Sounds.Play("shoot");
+        Assert.Equal(Host.ShootSamples.Select(s => (short)(s * (0.8f * 0.7f))), Played(Host.ShootSamples.Length));
+        Sounds.Play("pop");
+        Assert.Equal(new short[] { 200, 200 }, Played(2)); // hit's samples at pop's gain 0.5
+        Assert.Contains("Not a 16-bit PCM WAV: " + Path.Combine(Host.PluginDir, "art", "sounds", "hurt.wav"), Host.Log);
+    }
+
+    [Fact] // J15
+    public void Art_CustomShellSetsUnitsAndInset_UnreadableFileKeepsPlaceholder_NoFolderDrawsPlaceholders()
+    {
+        var log = Host.Log;
+        Assert.Equal(0.125f, ShulkerArt.BaseInset);
+        Assert.Equal(32f, ShulkerArt.ShellBase.pixelsPerUnit);
+        Assert.Equal(8, ShulkerArt.Bullet.texture.width); // bullet_1.png
+        Assert.Contains("Could not read " + Path.Combine(Host.PluginDir, "art", "head.png"), log);
+        Assert.Equal(16, ShulkerArt.Head.texture.width); // the placeholder stays
+
+        var empty = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Assert.Contains("Art: placeholder shell", Host.LogOf(() => ShulkerArt.Load(empty)));
+            Assert.Equal(0f, ShulkerArt.BaseInset);
+            Assert.Equal(16f, ShulkerArt.ShellBase.pixelsPerUnit);
+        }
+        finally { ShulkerArt.Load(Host.PluginDir); }
+    }
+}
