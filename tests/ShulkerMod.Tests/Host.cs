@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using BepInEx;
 using HarmonyLib;
 using StbImageWriteSharp;
@@ -36,7 +37,8 @@ static class Host
         Wav(Path.Combine(art, "sounds", "shoot.wav"), 16, ShootSamples);
         Wav(Path.Combine(art, "sounds", "hit.wav"), 16, new short[] { 500, 500 });
         Wav(Path.Combine(art, "sounds", "hurt.wav"), 8, new short[] { 500, 500 });
-        File.WriteAllText(Path.Combine(Root, "config", Plugin.Guid + ".cfg"), "[Shooting]\nBulletSpeed = 5\n");
+        Wav(Path.Combine(art, "sounds", "hurt_closed.wav"), 16, new short[] { 100, 100, 100 });
+        File.WriteAllText(Path.Combine(Root, "config", Plugin.Guid + ".cfg"), "[Shooting]\nBulletTurnRateDegrees = 180\n");
         setenv("WINMM_OUT", SoundOut, 1);
         Chainloader.Start(Root);
     }
@@ -63,12 +65,12 @@ static class Host
         return Stock.CreateBlockList(leaveOut);
     }
 
-    /// <summary>A floor of blocks from x = -3 to 8 at y = 0, a Shulker on the one at x = 0 and a
+    /// <summary>A floor of blocks from x = -3 to 14 at y = 0, a Shulker on the one at x = 0 and a
     /// player standing at x = playerX, all in play mode.</summary>
     public static (ShulkerBrain brain, Character player) Arena(float playerX = 4f)
     {
         NewRound();
-        for (int x = -3; x <= 8; x++) Stock.Place("Block", new Vector3(x, 0));
+        for (int x = -3; x <= 14; x++) Stock.Place("Block", new Vector3(x, 0));
         var brain = Stock.Place("Shulker", new Vector3(0, 1)).GetComponent<ShulkerBrain>();
         var player = Stock.CreatePlayer(new Vector3(playerX, 0.95f), 1);
         SetMode(true);
@@ -92,6 +94,21 @@ static class Host
             Engine.Step(0.02f);
         }
         return done();
+    }
+
+    /// <summary>The samples of the next sound written by the winmm stand-in with that many samples
+    /// (null when none comes within 2 s).</summary>
+    public static short[] Played(int samples)
+    {
+        for (int i = 0; i < 100; i++, Thread.Sleep(20))
+            foreach (var f in Directory.GetFiles(Host.SoundOut).OrderBy(f => f))
+            {
+                var bytes = File.ReadAllBytes(f);
+                if (bytes.Length != 44 + samples * 2) continue;
+                File.Delete(f);
+                return Enumerable.Range(0, samples).Select(k => BitConverter.ToInt16(bytes, 44 + 2 * k)).ToArray();
+            }
+        return null;
     }
 
     static void Png(string path, int w, int h, Func<int, int, bool> opaque)

@@ -15,13 +15,13 @@ public class LoadTests
     {
         string log = Host.Log;
         var cfg = File.ReadAllText(Path.Combine(Host.Root, "config", "uch.shulkermod.cfg"));
-        foreach (var key in new[] { "BlockSizeUnits = 1", "BulletSpeed = 5", "BulletTurnRateDegrees = 120",
+        foreach (var key in new[] { "BlockSizeUnits = 1", "BulletSpeed = 4", "BulletTurnRateDegrees = 180",
                      "BulletLifetime = 8", "BulletHoming = true", "WriteProbe = true", "Volume = 0.8" })
             Assert.Contains(key, cfg);
-        Assert.Equal(5f, Plugin.BulletSpeed.Value); // edited in the file before the start
+        Assert.Equal(180f, Plugin.BulletTurnRate.Value); // edited in the file before the start
         Assert.Contains("Totally Normal Mod 0.1.19 loaded", log);
         Assert.Contains("Art: custom shell", log);
-        Assert.Contains("Sounds: shoot x1, hit x1", log);
+        Assert.Contains("Sounds: shoot x1, hit x1, hurt_closed x1", log);
         var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n);
         Assert.Equal(new[] { "AnimalCannon.OnProjectileEnterTrigger", "AnimalCannon.ShootProjectile",
             "BlockGroup.GetItemFilterWeight", "Character.fullUpdate", "HockeyShooter.ShowProjectileTrigger",
@@ -48,27 +48,14 @@ public class LoadTests
         Assert.False(File.Exists(probe));
     }
 
-    static short[] Played(int samples)
-    {
-        for (int i = 0; i < 100; i++, Thread.Sleep(20))
-            foreach (var f in Directory.GetFiles(Host.SoundOut).OrderBy(f => f))
-            {
-                var bytes = File.ReadAllBytes(f);
-                if (bytes.Length != 44 + samples * 2) continue;
-                File.Delete(f);
-                return Enumerable.Range(0, samples).Select(k => BitConverter.ToInt16(bytes, 44 + 2 * k)).ToArray();
-            }
-        return null;
-    }
-
     [Fact] // J14
     public void Sounds_PlayThroughWaveOutAtGainTimesVolume_PopFallsBackToHit_Non16BitSkipped()
     {
         foreach (var f in Directory.GetFiles(Host.SoundOut)) File.Delete(f);
         Sounds.Play("shoot");
-        Assert.Equal(Host.ShootSamples.Select(s => (short)(s * (0.8f * 0.7f))), Played(Host.ShootSamples.Length));
+        Assert.Equal(Host.ShootSamples.Select(s => (short)(s * (0.8f * 0.7f))), Host.Played(Host.ShootSamples.Length));
         Sounds.Play("pop");
-        Assert.Equal(new short[] { 200, 200 }, Played(2)); // hit's samples at pop's gain 0.5
+        Assert.Equal(new short[] { 200, 200 }, Host.Played(2)); // hit's samples at pop's gain 0.5
         Assert.Contains("Not a 16-bit PCM WAV: " + Path.Combine(Host.PluginDir, "art", "sounds", "hurt.wav"), Host.Log);
     }
 
