@@ -82,7 +82,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name, false) { layer = source.layer };
+            var go = new GameObject(source.name) { layer = source.layer };
             go.activeSelf = source.activeSelf;
             map[source] = go;
             var st = source.transform;
@@ -141,9 +141,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         readonly Transform ownTransform;
 
-        public GameObject(string name) : this(name, true) { }
-
-        internal GameObject(string name, bool registerAwake)
+        public GameObject(string name)
         {
             this.name = name;
             All.Add(this);
@@ -295,7 +293,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
@@ -309,10 +307,6 @@ namespace UnityEngine
             get => parentTransform;
             set => SetParent(value, true);
         }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -417,7 +411,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 
