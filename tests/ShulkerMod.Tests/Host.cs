@@ -41,6 +41,7 @@ static class Host
         File.WriteAllText(Path.Combine(Root, "config", Plugin.Guid + ".cfg"), "[Shooting]\nBulletTurnRateDegrees = 180\n");
         setenv("WINMM_OUT", SoundOut, 1);
         Chainloader.Start(Root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
     }
 
     public static string Log => File.ReadAllText(Path.Combine(Root, "LogOutput.log"));
