@@ -32,9 +32,15 @@ static class Host
             File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(PluginDir, dll));
         // shell_base: 32 px wide, its middle column clear for 4 rows from the bottom.
         Png(Path.Combine(art, "shell_base.png"), 32, 32, (x, y) => y >= 4 || x != 16);
+        Png(Path.Combine(art, "shell_lid.png"), 32, 32, (x, y) => y >= 16);
+        Png(Path.Combine(art, "pupils.png"), 16, 16, (x, y) => y == 10);
         Png(Path.Combine(art, "bullet_1.png"), 8, 8, (x, y) => true);
+        Png(Path.Combine(art, "trail_2.png"), 4, 4, (x, y) => true);
         File.WriteAllBytes(Path.Combine(art, "head.png"), new byte[] { 1, 2, 3, 4 });
         Wav(Path.Combine(art, "sounds", "shoot.wav"), 16, ShootSamples);
+        Wav(Path.Combine(art, "sounds", "open.wav"), 16, new short[4]);
+        Wav(Path.Combine(art, "sounds", "close.wav"), 16, new short[6]);
+        Wav(Path.Combine(art, "sounds", "teleport1.wav"), 16, new short[7]);
         Wav(Path.Combine(art, "sounds", "hit.wav"), 16, new short[] { 500, 500 });
         Wav(Path.Combine(art, "sounds", "hurt.wav"), 8, new short[] { 500, 500 });
         Wav(Path.Combine(art, "sounds", "hurt_closed.wav"), 16, new short[] { 100, 100, 100 });

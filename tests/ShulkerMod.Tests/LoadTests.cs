@@ -14,14 +14,14 @@ public class LoadTests
     public void Load_BindsSettingsReadingEditedValues_LoadsArtAndSounds_AppliesEveryPatch()
     {
         string log = Host.Log;
-        var cfg = File.ReadAllText(Path.Combine(Host.Root, "config", "uch.shulkermod.cfg"));
+        var cfg = File.ReadAllLines(Path.Combine(Host.Root, "config", "uch.shulkermod.cfg"));
         foreach (var key in new[] { "BlockSizeUnits = 1", "BulletSpeed = 4", "BulletTurnRateDegrees = 180",
                      "BulletLifetime = 8", "BulletHoming = true", "WriteProbe = true", "Volume = 0.8" })
             Assert.Contains(key, cfg);
         Assert.Equal(180f, Plugin.BulletTurnRate.Value); // edited in the file before the start
         Assert.Contains("Totally Normal Mod 0.1.19 loaded", log);
         Assert.Contains("Art: custom shell", log);
-        Assert.Contains("Sounds: shoot x1, hit x1, hurt_closed x1", log);
+        Assert.Contains("Sounds: open x1, close x1, shoot x1, hit x1, hurt_closed x1, teleport x1 ", log);
         var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n);
         Assert.Equal(new[] { "AnimalCannon.OnProjectileEnterTrigger", "AnimalCannon.ShootProjectile",
             "BlockGroup.GetItemFilterWeight", "Character.fullUpdate", "HockeyShooter.ShowProjectileTrigger",
@@ -65,7 +65,10 @@ public class LoadTests
         var log = Host.Log;
         Assert.Equal(0.125f, ShulkerArt.BaseInset);
         Assert.Equal(32f, ShulkerArt.ShellBase.pixelsPerUnit);
+        Assert.Equal(64, ShulkerArt.ShellLid.texture.width); // shell_lid.png, padded by 16 pixels
+        Assert.NotNull(ShulkerArt.Pupils);
         Assert.Equal(8, ShulkerArt.Bullet.texture.width); // bullet_1.png
+        Assert.Equal(4, ShulkerArt.TrailFrames.Single().texture.width); // trail_2.png
         Assert.Contains("Could not read " + Path.Combine(Host.PluginDir, "art", "head.png"), log);
         Assert.Equal(16, ShulkerArt.Head.texture.width); // the placeholder stays
 
@@ -75,6 +78,7 @@ public class LoadTests
             Assert.Contains("Art: placeholder shell", Host.LogOf(() => ShulkerArt.Load(empty)));
             Assert.Equal(0f, ShulkerArt.BaseInset);
             Assert.Equal(16f, ShulkerArt.ShellBase.pixelsPerUnit);
+            Assert.Null(ShulkerArt.Pupils);
         }
         finally { ShulkerArt.Load(Host.PluginDir); }
     }

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
@@ -22,13 +24,17 @@ public class MenuTests
         Assert.Equal("Shulker", placeable.Name);
         Assert.Contains($"Registered 'Shulker' at index {n} (cloned from 'Block')", log);
         Assert.Equal(n, shulker.GetComponent<PlaceableMetadata>().blockSerializeIndex);
-        Assert.Equal(new[] { "Head", "ShellBase", "ShellLid" }, placeable.ArtSprites.Select(r => r.name));
+        Assert.Equal(new[] { "Head", "ShellBase", "ShellLid", "Pupils" }, placeable.ArtSprites.Select(r => r.name));
         Assert.NotNull(shulker.GetComponent<ShulkerBrain>());
         Assert.Contains("Foot sensor copied from 'Ice/GroundSensor'", log);
         var sensor = shulker.transform.Find("ShulkerFootSensor").GetComponent<CheckColliding>();
         Assert.True(sensor.Required && sensor.GetComponent<Collider2D>().isTrigger);
+        Assert.Equal(-0.75f, sensor.transform.localPosition.y, 3);
         Assert.Contains(sensor, placeable.AllColliderControls);
-        Assert.Contains(shulker.transform.Find("ShulkerFootArrow").GetComponent<SpriteRenderer>(), placeable.PlacementGuides);
+        Assert.Contains(sensor, AccessTools.FieldRefAccess<Placeable, List<CheckColliding>>("PlacementCollidersNew")(placeable));
+        var arrow = shulker.transform.Find("ShulkerFootArrow").GetComponent<SpriteRenderer>();
+        Assert.Contains(arrow, placeable.PlacementGuides);
+        Assert.True(arrow.transform.localPosition.y < -0.5f);
         var pick = placeable.PickableBlock;
         Assert.Equal((placeable, n), (pick.placeablePrefab, pick.blockSerializeIndex));
         Assert.NotNull(pick.GetComponent<ShulkerBoxPreview>());
@@ -101,9 +107,11 @@ public class MenuTests
         var box = Stock.CreatePartyBox();
         Assert.Contains("Party box: Shulker draw weight 5, selected ", Host.LogOf(box.ChoosePieces));
         // A block list changed after the first draw is drawn from at the next one.
-        list.allBlockPrefabs = new[] { list.GetPrefab("Shulker") };
-        var log = Host.LogOf(box.ChoosePieces);
-        Assert.Contains("selected 5 of 5 pieces.", log);
+        var shulker = list.GetPrefab("Shulker");
+        shulker.GetComponent<Placeable>().placeableTag = "Bomb";
+        list.allBlockPrefabs = new[] { shulker };
+        Assert.Contains("selected 5 of 5 pieces.", Host.LogOf(box.ChoosePieces));
+        Assert.Contains(shulker.GetComponent<Placeable>(), AccessTools.FieldRefAccess<PartyBox, List<Placeable>>("filteredBombsAndCoins")(box));
     }
 
     [Fact] // J7
@@ -117,13 +125,17 @@ public class MenuTests
         Engine.Run(1f);
         Assert.Equal(0f, lid.localPosition.y);
         pick.IHoveredCursors.Add(new GameObject("Cursor"));
+        Engine.Run(0.3f);
+        Assert.True(lid.localPosition.y > 0.05f);
+        pick.IHoveredCursors.Clear();
+        Engine.Run(0.1f);
+        Assert.Equal(0f, lid.localPosition.y);
+        pick.IHoveredCursors.Add(new GameObject("Cursor"));
         Engine.Run(0.55f);
         Assert.Equal(0.36f, lid.localPosition.y, 3);
         Assert.Equal(0.22f, head.localPosition.y, 3);
         Engine.Run(3.6f);
         Assert.Equal(0f, lid.localPosition.y, 3);
-        pick.IHoveredCursors.Clear();
-        Engine.Run(0.2f);
-        Assert.Equal(0f, head.localPosition.y);
+        Assert.Equal(0f, head.localPosition.y, 3);
     }
 }

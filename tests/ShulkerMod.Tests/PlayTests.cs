@@ -38,12 +38,25 @@ public class PlayTests
         Assert.True(shulker.GetComponent<ShulkerBrain>().Paused);
     }
 
+    [Fact]
+    public void PlaceMode_ClosesTheShellAndClearsItsBullets()
+    {
+        var (brain, _) = Host.Arena();
+        Assert.True(Host.RunUntil(() => Host.Bullets.Length > 0, 1f));
+        Host.SetMode(false);
+        Engine.Step(0.02f);
+        Assert.Empty(Host.Bullets);
+        Assert.Equal(0f, Lid(brain).localPosition.y, 3);
+    }
+
     [Fact] // J9
     public void WatchAndShoot_OpensForPlayerInRange_FirstBulletAfter0_45s_OnePer10s_ClosesHalfSecondAfter()
     {
+        foreach (var f in System.IO.Directory.GetFiles(Host.SoundOut)) System.IO.File.Delete(f);
         var (brain, player) = Host.Arena();
         Assert.True(Host.RunUntil(() => Lid(brain).localPosition.y > 0, 1f));
         float opened = Time.time - 0.02f;
+        Assert.NotNull(Host.Played(4)); // open.wav
         var box = brain.GetComponent<BoxCollider2D>();
         int fired = 0;
         var log = Host.LogOf(() =>
@@ -52,16 +65,39 @@ public class PlayTests
             Assert.InRange(Time.time - opened, 0.44f, 0.52f);
             Assert.Equal(0.5f, Lid(brain).localPosition.y, 3);
             Assert.Equal(1.5f, box.size.y, 3); // the solid hitbox stretched with the lid
+            Assert.Equal(0.25f, box.offset.y, 3);
             Engine.Run(9.8f);
         });
         fired = log.Split("Native shulker projectile").Length - 1;
         Assert.Equal(1, fired);
         player.Dead = true;
-        Engine.Run(0.3f);
-        Assert.True(Lid(brain).localPosition.y > 0.4f);
-        Engine.Run(0.6f);
+        Engine.Run(0.46f);
+        Assert.Equal(0.5f, Lid(brain).localPosition.y, 3);
+        Engine.Run(0.1f);
+        Assert.True(Lid(brain).localPosition.y < 0.5f);
+        Engine.Run(0.4f);
         Assert.Equal(0f, Lid(brain).localPosition.y, 3);
         Assert.Equal(1f, box.size.y, 3);
+        Assert.NotNull(Host.Played(6)); // close.wav
+    }
+
+    [Fact]
+    public void Watch_IgnoresPlayersOutOfSightOrBeyondSevenTiles()
+    {
+        Host.NewRound();
+        for (int x = -3; x <= 6; x++) Stock.Place("Block", new Vector3(x, 0));
+        Stock.Place("Block", new Vector3(2, 1));
+        Stock.Place("Block", new Vector3(2, 2));
+        var brain = Stock.Place("Shulker", new Vector3(0, 1)).GetComponent<ShulkerBrain>();
+        Stock.CreatePlayer(new Vector3(4, 0.95f), 1);
+        Host.SetMode(true);
+        Engine.Run(1f);
+        Assert.Equal(0f, Lid(brain).localPosition.y);
+        (brain, _) = Host.Arena(7.3f);
+        Engine.Run(1f);
+        Assert.Equal(0f, Lid(brain).localPosition.y);
+        (brain, _) = Host.Arena(6.7f);
+        Assert.True(Host.RunUntil(() => Lid(brain).localPosition.y > 0, 1f));
     }
 
     [Fact] // J10
@@ -135,6 +171,41 @@ public class PlayTests
         Assert.Contains("Native cannon intake", log);
         Assert.Contains("Native cannon fired", log);
         Near(new Vector2(0, 1.65f * 4f), body.velocity);
+    }
+
+    [Fact]
+    public void Bullet_KeepsOutsideVelocityAndFieldsSuspendHoming_GravityFieldCapsSpeed_HomingCanBeOff()
+    {
+        var (brain, player) = Host.Arena(12f);
+        var body = Shoot(brain, player, new Vector2(4, 3f), Vector2.up).GetComponent<Rigidbody2D>();
+        Engine.Step(0.02f);
+        body.velocity = new Vector2(0, 9);
+        Engine.Run(0.1f);
+        Near(new Vector2(0, 9), body.velocity);
+
+        (brain, player) = Host.Arena(12f);
+        Stock.CreateField<BlowerPusher>(new Vector3(4, 5), new Vector2(3, 6)).GetComponent<BlowerPusher>().Force = 0f;
+        body = Shoot(brain, player, new Vector2(4, 3f), Vector2.up).GetComponent<Rigidbody2D>();
+        Engine.Step(0.02f);
+        var inField = body.velocity;
+        Engine.Run(0.3f);
+        Near(inField, body.velocity);
+
+        (brain, player) = Host.Arena(12f);
+        Stock.CreateField<WindArea>(new Vector3(4, 5), new Vector2(3, 8)).GetComponent<WindArea>().operationMode = WindArea.OperationMode.GravityPushing;
+        body = Shoot(brain, player, new Vector2(4, 3f), Vector2.up).GetComponent<Rigidbody2D>();
+        Engine.Run(0.5f);
+        Assert.InRange(body.velocity.magnitude, 4.5f, 8.5f); // at most twice BulletSpeed, plus one push
+
+        (brain, player) = Host.Arena(12f);
+        Plugin.BulletHoming.Value = false;
+        try
+        {
+            body = Shoot(brain, player, new Vector2(4, 3f), Vector2.up).GetComponent<Rigidbody2D>();
+            Engine.Run(0.3f);
+            Near(new Vector2(0, 4), body.velocity);
+        }
+        finally { Plugin.BulletHoming.Value = true; }
     }
 
     [Fact] // J11
@@ -216,6 +287,11 @@ public class PlayTests
         var at = brain.transform.position;
         Assert.InRange(at.x, 1.5f, 4.5f);
 
+        (brain, _) = Host.Arena(12f);
+        new GameObject("Level").AddComponent<Level>().CursorBounds = new Bounds(new Vector3(0, 1), new Vector3(2.2f, 2.2f));
+        brain.OnShot(1, 1);
+        Assert.True(Vector3.Distance(brain.transform.position, new Vector3(0, 1)) >= 0.95f);
+
         Host.NewRound();
         var lone = Stock.Place("Block", Vector3.zero);
         brain = Stock.Place("Shulker", new Vector3(0, 1)).GetComponent<ShulkerBrain>();
@@ -224,6 +300,39 @@ public class PlayTests
         var log = Host.LogOf(() => Engine.Run(0.1f));
         Assert.Contains("Shulker teleported (support broke)", log);
         Assert.Contains("support out-of-bounds fallback", log);
+        Assert.Equal(8f, Vector3.Distance(brain.transform.position, new Vector3(0, 1)), 3);
+    }
+
+    static void AssertSeatedAndFree(ShulkerBrain brain)
+    {
+        var at = brain.transform.position;
+        Assert.DoesNotContain(Physics2D.OverlapCircleAll(at, 0.3f), c => !c.transform.IsChildOf(brain.transform));
+        Assert.Contains(Physics2D.OverlapCircleAll(at - brain.transform.up * 0.5f, 0.05f), c => c.GetComponent<Placeable>()?.Name == "Block");
+    }
+
+    [Fact]
+    public void Shot_LandsSeatedOnOffGridSupports_AndFreeInATunnel()
+    {
+        Host.NewRound();
+        Stock.Place("Block", new Vector3(0, 0));
+        for (int x = 2; x <= 6; x++) Stock.Place("Block", new Vector3(x, 0.3f));
+        var brain = Stock.Place("Shulker", new Vector3(0, 1)).GetComponent<ShulkerBrain>();
+        Host.SetMode(true);
+        new GameObject("Level").AddComponent<Level>().CursorBounds = new Bounds(new Vector3(4.5f, 1.3f), new Vector3(6f, 2.2f));
+        brain.OnShot(5, 5);
+        Assert.NotEqual(new Vector3(0, 1), brain.transform.position);
+        AssertSeatedAndFree(brain);
+
+        Host.NewRound();
+        for (int x = -10; x <= 10; x++) { Stock.Place("Block", new Vector3(x, 0)); Stock.Place("Block", new Vector3(x, 2)); }
+        brain = Stock.Place("Shulker", new Vector3(0, 1)).GetComponent<ShulkerBrain>();
+        new GameObject("Level").AddComponent<Level>().CursorBounds = new Bounds(new Vector3(0, 1), new Vector3(40, 3.2f));
+        Host.SetMode(true);
+        for (int k = 0; k < 6; k++)
+        {
+            brain.OnShot(100 + k, 100 + k);
+            AssertSeatedAndFree(brain);
+        }
     }
 
     [Fact] // J13
@@ -233,6 +342,7 @@ public class PlayTests
                  {
                      UnityEngine.Object.Destroy, go => go.SetActive(false),
                      go => { for (int i = 0; i < 3; i++) go.GetComponent<CrumblingBlock>().Crumble(); },
+                     go => go.GetComponent<CrumblingBlock>().falling = true,
                  })
         {
             Host.NewRound();

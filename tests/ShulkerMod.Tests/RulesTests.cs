@@ -23,6 +23,8 @@ public class RulesTests
         Assert.Equal(2, rules.Tick(20.47f, players));
         Assert.Null(rules.Tick(21f, new[] { P(3, 7.01f) }));
         Assert.False(rules.Open);
+        rules.Tick(22f, new[] { P(3, 7f) });
+        Assert.True(rules.Open);
     }
 
     [Fact]
