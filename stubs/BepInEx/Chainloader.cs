@@ -14,9 +14,6 @@ namespace BepInEx
     {
         static readonly Dictionary<Type, PluginInfo> byType = new Dictionary<Type, PluginInfo>();
 
-        /// <summary>Found plug-ins by GUID.</summary>
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-
         internal static PluginInfo Find(Type type) => byType.TryGetValue(type, out var info) ? info : null;
 
         /// <summary>Stand-in only. Sets <see cref="Paths"/> to the folder, starts a fresh
@@ -49,7 +46,6 @@ namespace BepInEx
                     var meta = type.GetCustomAttribute<BepInPlugin>();
                     if (type.IsAbstract || meta == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                     var info = new PluginInfo { Metadata = meta, Location = path };
-                    PluginInfos[meta.GUID] = info;
                     byType[type] = info;
                     found.Add((type, info));
                 }

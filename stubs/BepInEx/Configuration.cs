@@ -100,12 +100,11 @@ namespace BepInEx.Configuration
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue)
         {
-            this.file = file; Section = section; Key = key; DefaultValue = defaultValue; value = defaultValue;
+            this.file = file; Section = section; Key = key; value = defaultValue;
         }
 
         public string Section { get; }
         public string Key { get; }
-        public T DefaultValue { get; }
 
         /// <summary>Setting it saves the file, as BepInEx does.</summary>
         public T Value
