@@ -6,7 +6,7 @@ using StbImageSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
@@ -53,7 +53,7 @@ namespace UnityEngine
             SetPixels32(c32);
         }
 
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public void Apply(bool updateMipmaps = true) { }
 
         internal void Replace(int w, int h, Color32[] px) { width = w; height = h; pixels = px; }
     }
@@ -61,7 +61,7 @@ namespace UnityEngine
     public static class ImageConversion
     {
         /// <summary>Decodes PNG (or JPG) bytes into the texture, which takes the picture's size.</summary>
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (tex == null || data == null || data.Length == 0) return false;
             ImageResult img;
@@ -87,7 +87,6 @@ namespace UnityEngine
         private Sprite() { }
 
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public float pixelsPerUnit { get; private set; }
         /// <summary>Local bounds in world units, with the pivot at the origin.</summary>
         public Bounds bounds { get; private set; }
@@ -95,12 +94,10 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f,
             uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
         {
-            if (texture == null) throw new ArgumentNullException(nameof(texture));
-            if (pixelsPerUnit <= 0f) throw new ArgumentException("pixelsPerUnit must be positive.");
             float w = rect.width, h = rect.height;
             return new Sprite
             {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
+                texture = texture, pixelsPerUnit = pixelsPerUnit,
                 bounds = new Bounds(new Vector3((0.5f - pivot.x) * w / pixelsPerUnit, (0.5f - pivot.y) * h / pixelsPerUnit, 0f),
                                     new Vector3(w / pixelsPerUnit, h / pixelsPerUnit, 0f)),
             };
