@@ -130,6 +130,7 @@ namespace ShulkerMod
             if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path)))
             {
                 Plugin.Log.LogWarning($"Could not read {path}");
+                Object.Destroy(t);
                 return null;
             }
             // Copy the decoded picture into a texture with mipmaps.
