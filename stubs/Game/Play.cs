@@ -101,40 +101,10 @@ public class Projectile : MonoBehaviour
     }
 }
 
-/// <summary>Shoots pucks; each shows its trigger where it strikes a solid collider.</summary>
 public class HockeyShooter : MonoBehaviour
 {
-    public GameObject Shoot(Vector2 velocity)
-    {
-        var go = new GameObject("HockeyPuck") { transform = { position = transform.position } };
-        var body = go.AddComponent<Rigidbody2D>();
-        body.gravityScale = 0f;
-        body.velocity = velocity;
-        var box = go.AddComponent<BoxCollider2D>();
-        box.size = Vector2.one * 0.3f;
-        box.isTrigger = true;
-        go.AddComponent<HockeyPuck>().shooter = this;
-        return go;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowProjectileTrigger(Vector3 impactPosition) { }
-}
-
-/// <summary>A hockey shooter's puck: strikes the first solid collider, then vanishes.</summary>
-public class HockeyPuck : MonoBehaviour
-{
-    public HockeyShooter shooter;
-    float age;
-
-    void FixedUpdate() { if ((age += Time.fixedDeltaTime) >= 5f) Destroy(gameObject); }
-
-    void OnTriggerEnter2D(Collider2D c)
-    {
-        if (!c || c.isTrigger || c.GetComponentInParent<HockeyPuck>()) return;
-        if (shooter) shooter.ShowProjectileTrigger(c.ClosestPoint(transform.position));
-        Destroy(gameObject);
-    }
 }
 
 public class ActiveBlock : MonoBehaviour

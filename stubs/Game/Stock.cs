@@ -1,5 +1,5 @@
 // Plain stand-in for the game's own assembly (Assembly-CSharp): its stock content (blocks, a player,
-// an arrow, the menus), made in code for the start, the tests and host runs. Names are made up.
+// an arrow), made in code for the start, the tests and host runs. Names are made up.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -10,11 +10,9 @@ using Cat = Placeable.PieceCategory;
 using Rar = Placeable.Rarity;
 using Entry = (string name, Placeable.PieceCategory category, Placeable.Rarity rarity, bool solid, UnityEngine.Vector2 sensor);
 
-public static partial class Stock
+public static class Stock
 {
-    public const string SortingLayer = "Blocks";
-    public const int ArrowLayer = 9;
-    public static readonly Vector3 MenuSpot = new Vector3(0, 100, 0); // away from the level
+    const int ArrowLayer = 9;
 
     /// <summary>The stock blocks in list order. solid: tagged Block|Wall (stops projectiles), else
     /// Hazard. sensor: where a Required child sensor sits (zero: none).</summary>
@@ -29,10 +27,6 @@ public static partial class Stock
         ("Spike Pad", Cat.Hazard, Rar.Uncommon, false, default),
     };
 
-    /// <summary>The stock blocks carrying a Required child sensor (leave them out: no sensor).</summary>
-    public static string[] SensorBlocks => Catalogue.Where(e => e.sensor != default).Select(e => e.name).ToArray();
-
-    static GameObject[] stock = new GameObject[0];
     static GameObject stage;
     static readonly MethodInfo ZRot = typeof(Projectile).GetMethod("GetZRotForVelocity", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -44,11 +38,10 @@ public static partial class Stock
         holder.SetActive(false);
         var arrow = MakeArrow(holder.transform);
         var entries = Catalogue.Where(e => !leaveOut.Contains(e.name)).ToArray();
-        stock = entries.Select((e, i) => MakeBlock(e, i, holder.transform, arrow)).ToArray();
         var listObject = new GameObject("PlaceableMetadataList");
         listObject.SetActive(false);
         var list = listObject.AddComponent<PlaceableMetadataList>();
-        list.allBlockPrefabs = stock.ToArray();
+        list.allBlockPrefabs = entries.Select((e, i) => MakeBlock(e, i, holder.transform, arrow)).ToArray();
         listObject.SetActive(true);
         return list;
     }
@@ -160,58 +153,6 @@ public static partial class Stock
             .GetComponent<Projectile>();
     }
 
-    /// <summary>A book page holding a copy of every stock pickable in a row, hidden until displayed.</summary>
-    public static InventoryPage CreateInventoryPage(InventoryPage.PageType type) => Menu<InventoryPage>("InventoryPage " + type, page =>
-    {
-        page.pageType = type;
-        var picks = StockPicks();
-        for (int i = 0; i < picks.Length; i++)
-        {
-            var copy = UnityEngine.Object.Instantiate(picks[i], page.transform, false);
-            copy.name = picks[i].name;
-            copy.transform.localPosition = new Vector3(1.5f * i, 0, 0);
-            copy.gameObject.SetActive(false);
-        }
-    });
-
-    /// <summary>The probability menu: a row per stock pickable; every other row's overlays (and
-    /// the Crossbow's) live under a shared holder outside the row.</summary>
-    public static TabletBlockList CreateTabletList() => Menu<TabletBlockList>("TabletBlockList", list =>
-    {
-        var overlayHolder = Child(list.transform, "Overlays").transform;
-        var frame = Square("Frame", 16, 16, new Color32(255, 220, 0, 255));
-        var picks = StockPicks();
-        list.tabletBlocks = new TabletBlock[picks.Length];
-        for (int i = 0; i < picks.Length; i++)
-        {
-            string name = picks[i].placeablePrefab.Name;
-            var tablet = Child(list.transform, "Tablet " + name).AddComponent<TabletBlock>();
-            tablet.icon = Art(tablet.transform, "Icon", null, "Menu");
-            bool outside = i % 2 == 1 || name == "Crossbow";
-            tablet.overlays = Child(outside ? overlayHolder : tablet.transform, "Overlays " + name).transform;
-            Art(tablet.overlays, "Frame", frame, "Menu");
-            (tablet.tabletBlockList, tablet.displayedInList) = (list, true);
-            tablet.InitializeSprites(picks[i], null);
-            list.tabletBlocks[i] = tablet;
-        }
-    });
-
-    public static PartyBox CreatePartyBox() => Menu<PartyBox>("PartyBox", box => { });
-
-    static PickableBlock[] StockPicks() => stock.Where(g => g)
-        .Select(g => g.GetComponent<Placeable>().PickableBlock).Where(p => p).ToArray();
-
-    static T Menu<T>(string name, Action<T> build) where T : Component
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        go.transform.position = MenuSpot;
-        var menu = go.AddComponent<T>();
-        build(menu);
-        go.SetActive(true);
-        return menu;
-    }
-
     /// <summary>A copy posed and set up on an inactive stage, then woken at the scene root.</summary>
     static GameObject Spawn(GameObject original, string name, Vector3 position, float zDegrees, Action<GameObject> setUp)
     {
@@ -242,11 +183,11 @@ public static partial class Stock
         return box;
     }
 
-    static SpriteRenderer Art(Transform parent, string name, Sprite sprite, string layer = SortingLayer)
+    static SpriteRenderer Art(Transform parent, string name, Sprite sprite)
     {
         var renderer = Child(parent, name).AddComponent<SpriteRenderer>();
         renderer.sprite = sprite;
-        renderer.sortingLayerName = layer;
+        renderer.sortingLayerName = "Blocks";
         return renderer;
     }
 

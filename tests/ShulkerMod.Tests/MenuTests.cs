@@ -50,7 +50,7 @@ public class MenuTests
         var log = Host.LogOf(() => list = Host.NewRound("Crossbow"));
         Assert.Contains("Crossbow projectile physics layer unavailable", log);
         Assert.DoesNotContain(list.allBlockPrefabs, g => g.name == "Shulker");
-        log = Host.LogOf(() => list = Host.NewRound(Stock.SensorBlocks));
+        log = Host.LogOf(() => list = Host.NewRound("Wall Hook", "Ice"));
         Assert.Contains("Shulker NOT registered", log);
         Assert.DoesNotContain(list.allBlockPrefabs, g => g.name == "Shulker");
     }
@@ -62,7 +62,7 @@ public class MenuTests
     public void InventoryBook_PutsOneShulkerBesideCrossbowOnBlockPages_Only()
     {
         Host.NewRound();
-        var page = Stock.CreateInventoryPage(InventoryPage.PageType.Blocks);
+        var page = Scene.CreateInventoryPage(InventoryPage.PageType.Blocks);
         var crossbow = Picks(page, "Crossbow").Single();
         float origin = crossbow.transform.localPosition.x;
         page.displayContent(true);
@@ -75,7 +75,7 @@ public class MenuTests
         Assert.Equal(0.47f, crossbow.transform.localScale.x, 4);
         foreach (var (type, count) in new[] { (InventoryPage.PageType.Levels, 0), (InventoryPage.PageType.Extras, 1), (InventoryPage.PageType.Credits, 0) })
         {
-            var other = Stock.CreateInventoryPage(type);
+            var other = Scene.CreateInventoryPage(type);
             other.displayContent(true);
             Assert.Equal(count, Picks(other, "Shulker").Length);
         }
@@ -85,7 +85,7 @@ public class MenuTests
     public void ProbabilityMenu_AddsShulkerTabletRightAfterCrossbow_Once()
     {
         var list = Host.NewRound();
-        var menu = Stock.CreateTabletList();
+        var menu = Scene.CreateTabletList();
         menu.Initialize();
         menu.Initialize();
         var names = menu.tabletBlocks.Select(t => t.pickableBlockPrefab.placeablePrefab.Name).ToList();
@@ -104,7 +104,7 @@ public class MenuTests
         var list = Host.NewRound();
         Assert.Equal(5, BlockGroup.GetItemFilterWeight(list.allBlockPrefabs.Last().GetComponent<Placeable>()));
         Assert.Equal(3, BlockGroup.GetItemFilterWeight(list.GetPrefab("Block").GetComponent<Placeable>()));
-        var box = Stock.CreatePartyBox();
+        var box = new GameObject("PartyBox").AddComponent<PartyBox>();
         Assert.Contains("Party box: Shulker draw weight 5, selected ", Host.LogOf(box.ChoosePieces));
         // A block list changed after the first draw is drawn from at the next one.
         var shulker = list.GetPrefab("Shulker");

@@ -125,7 +125,7 @@ public class PlayTests
         var setups = new Action[]
         {
             () => { Stock.Place("Block", new Vector3(6, 1)); Stock.Place("Block", new Vector3(6, 2)); },
-            () => Stock.CreateField<BombKillzone>(new Vector3(6, 2), new Vector2(1, 4)),
+            () => Scene.CreateField<BombKillzone>(new Vector3(6, 2), new Vector2(1, 4)),
             () => Stock.FireArrow(new Vector3(6, 1.5f), Vector2.zero),
             () => Plugin.BulletLifetime.Value = 0.2f,
         };
@@ -147,7 +147,7 @@ public class PlayTests
     public void Bullet_CoastsAfterTeleporterExitAndInPushFields_CannonLoadsAndFiresIt()
     {
         var (brain, player) = Host.Arena(12f);
-        Stock.CreateTeleporterPair(new Vector3(6, 1.5f), new Vector3(6, 6));
+        Scene.CreateTeleporterPair(new Vector3(6, 1.5f), new Vector3(6, 6));
         var bullet = Shoot(brain, player, new Vector2(4.5f, 1.5f), Vector2.right);
         var body = bullet.GetComponent<Rigidbody2D>();
         var log = Host.LogOf(() => { Host.RunUntil(() => body.position.y > 5, 1f); Engine.Step(0.02f); });
@@ -159,13 +159,13 @@ public class PlayTests
         Assert.True(Degrees(exit, body.velocity) > 5);
 
         (brain, player) = Host.Arena(12f);
-        Stock.CreateField<WindArea>(new Vector3(6, 2), new Vector2(2, 3));
+        Scene.CreateField<WindArea>(new Vector3(6, 2), new Vector2(2, 3));
         body = Shoot(brain, player, new Vector2(4.5f, 1.5f), Vector2.right).GetComponent<Rigidbody2D>();
         Engine.Run(0.3f);
         Assert.True(body.velocity.magnitude > 4.5f); // pushed, not steered back to BulletSpeed
 
         (brain, player) = Host.Arena(12f);
-        Stock.CreateCannon(new Vector3(6, 1.5f), 0f);
+        Scene.CreateCannon(new Vector3(6, 1.5f), 0f);
         body = Shoot(brain, player, new Vector2(4.5f, 1.5f), Vector2.right).GetComponent<Rigidbody2D>();
         log = Host.LogOf(() => Host.RunUntil(() => body.velocity.y > 5, 2f));
         Assert.Contains("Native cannon intake", log);
@@ -184,7 +184,7 @@ public class PlayTests
         Near(new Vector2(0, 9), body.velocity);
 
         (brain, player) = Host.Arena(12f);
-        Stock.CreateField<BlowerPusher>(new Vector3(4, 5), new Vector2(3, 6)).GetComponent<BlowerPusher>().Force = 0f;
+        Scene.CreateField<BlowerPusher>(new Vector3(4, 5), new Vector2(3, 6)).Force = 0f;
         body = Shoot(brain, player, new Vector2(4, 3f), Vector2.up).GetComponent<Rigidbody2D>();
         Engine.Step(0.02f);
         var inField = body.velocity;
@@ -192,7 +192,7 @@ public class PlayTests
         Near(inField, body.velocity);
 
         (brain, player) = Host.Arena(12f);
-        Stock.CreateField<WindArea>(new Vector3(4, 5), new Vector2(3, 8)).GetComponent<WindArea>().operationMode = WindArea.OperationMode.GravityPushing;
+        Scene.CreateField<WindArea>(new Vector3(4, 5), new Vector2(3, 8)).operationMode = WindArea.OperationMode.GravityPushing;
         body = Shoot(brain, player, new Vector2(4, 3f), Vector2.up).GetComponent<Rigidbody2D>();
         Engine.Run(0.5f);
         Assert.InRange(body.velocity.magnitude, 4.5f, 8.5f); // at most twice BulletSpeed, plus one push
@@ -237,7 +237,7 @@ public class PlayTests
         Levitation.Apply(player);
         Engine.Run(5f);
         Assert.True(Levitation.IsLevitating(player));
-        var hole = Stock.CreateBlackhole(player.transform.position + Vector3.right);
+        var hole = Scene.Create<Blackhole>(player.transform.position + Vector3.right);
         Engine.Run(0.3f);
         Assert.True(player.Feet.raycastEnabled); // the hole steers, the feet rays are back
         UnityEngine.Object.DestroyImmediate(hole.gameObject);
@@ -274,7 +274,9 @@ public class PlayTests
         Assert.Single(log.Split('\n'), l => l.Contains("Shulker teleported"));
 
         at = brain.transform.position;
-        Stock.CreateHockeyShooter(at + brain.transform.up * 3).Shoot(-(Vector2)brain.transform.up * 10);
+        // A puck from above strikes the Shulker's top.
+        var top = brain.GetComponent<Collider2D>().ClosestPoint(at + brain.transform.up * 3);
+        Scene.Create<HockeyShooter>(at + brain.transform.up * 3).ShowProjectileTrigger(top);
         Assert.True(Host.RunUntil(() => brain.transform.position != at, 1f));
     }
 
@@ -347,7 +349,7 @@ public class PlayTests
         {
             Host.NewRound();
             for (int x = 2; x <= 8; x++) Stock.Place("Block", new Vector3(x, 0));
-            var support = Stock.CreateCrumblingBlock(Vector3.zero).gameObject;
+            var support = Scene.CreateCrumblingBlock(Vector3.zero).gameObject;
             var brain = Stock.Place("Shulker", new Vector3(0, 1)).GetComponent<ShulkerBrain>();
             Host.SetMode(true);
             var log = Host.LogOf(() => { loseIt(support); Engine.Run(0.5f); });
