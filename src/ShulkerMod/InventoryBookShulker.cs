@@ -14,11 +14,11 @@ static class InventoryBookShulker
         if (!__0 || (int)__instance.pageType < 3 || (int)__instance.pageType > 11) return;
         PickableBlock[] blocks = __instance.GetComponentsInChildren<PickableBlock>(true);
         // Already has a Shulker, so repeated displays never add a second one.
-        if (blocks.Any(p => p.placeablePrefab && p.placeablePrefab.Name == "Shulker")) return;
+        if (blocks.Any(p => p.placeablePrefab && p.placeablePrefab.Name == Registration.BlockName)) return;
         PickableBlock crossbow = blocks.FirstOrDefault(p => p.placeablePrefab && p.placeablePrefab.Name == "Crossbow");
         PlaceableMetadataList metadata = PlaceableMetadataList.Instance;
         if (!crossbow || !metadata || metadata.allBlockPrefabs == null) return;
-        GameObject source = metadata.allBlockPrefabs.FirstOrDefault(go => go && go.name == "Shulker");
+        GameObject source = metadata.allBlockPrefabs.FirstOrDefault(go => go && go.name == Registration.BlockName);
         if (!source) return;
 
         Transform anchor = crossbow.transform;

@@ -32,7 +32,7 @@ static class PartyBoxRules
     static void Postfix(List<PickableBlock> ___pieces, WeightedBlockList ___currentBlockWeights)
     {
         GameObject source = Array.Find(PlaceableMetadataList.Instance.allBlockPrefabs,
-            go => go && go.name == "Shulker");
+            go => go && go.name == Registration.BlockName);
         if (!source || ___currentBlockWeights == null) return;
         Placeable block = source.GetComponent<Placeable>();
         int selected = ___pieces.FindAll(pick => pick && pick.placeablePrefab == block).Count;

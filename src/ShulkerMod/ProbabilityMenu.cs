@@ -25,7 +25,7 @@ namespace ShulkerMod
             var tablets = new List<TabletBlock>(unsortedTablets);
 
             var prefab = Array.Find(metadata.allBlockPrefabs,
-                obj => obj && obj.name == "Shulker");
+                obj => obj && obj.name == Registration.BlockName);
             if (!prefab) return;
             var pick = prefab.GetComponent<Placeable>().PickableBlock;
             if (!pick) return;

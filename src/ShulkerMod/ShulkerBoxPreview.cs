@@ -103,7 +103,7 @@ namespace ShulkerMod
         /// </summary>
         private static void Postfix(Placeable __0, ref int __result)
         {
-            if (__0 && __0.Name == "Shulker")
+            if (__0 && __0.Name == Registration.BlockName)
                 __result = Mathf.RoundToInt(__result * 1.6666666f);
         }
     }

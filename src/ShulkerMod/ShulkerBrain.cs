@@ -485,7 +485,7 @@ namespace ShulkerMod
             if (ambientAt > 0f && Clock >= ambientAt) { ambientAt = 0f; Sounds.Play("ambient"); }
             float want = showOpen ? 1f : 0f;
             // From closed, opening takes 0.25 s; from open, closing takes 1/3 s.
-            openAmount = Mathf.MoveTowards(openAmount, want, dt * (want > openAmount ? 4f : 3f));
+            openAmount = Mathf.MoveTowards(openAmount, want, dt * (want > openAmount ? OpenSpeed : CloseSpeed));
             ApplyOpenVisual();
 
             if (target.HasValue)

@@ -173,7 +173,7 @@ namespace ShulkerMod
             // 0.9 s this cannon neither reloads nor pops the bullet.
             body.velocity = commandedVelocity = Vector2.ClampMagnitude(
                 launchVelocity, FlightTuning.CannonSpeed(speed));
-            coastUntil = age + 0.45f;
+            coastUntil = age + FlightTuning.CannonCoastSeconds;
             muzzleGraceUntil = age + 0.9f;
             Plugin.Log.LogInfo("Native cannon fired: " + cannon.name);
         }
