@@ -17,7 +17,7 @@ static class Interact
         AccessTools.MethodDelegate<Func<ActiveBlock, bool>>(
             AccessTools.PropertyGetter(typeof(ActiveBlock), "Active"));
 
-    public static Vector2 CannonCenter(AnimalCannon cannon) => (Vector2)center(cannon).position;
+    public static Vector2 CannonCenter(AnimalCannon cannon) => center(cannon).position;
     /// <summary>
     /// The Unity null check runs first, so a destroyed cannon returns false before the getter
     /// delegate is called.

@@ -17,8 +17,7 @@ namespace ShulkerMod
         /// </summary>
         private static void Prefix(TabletBlockList __instance)
         {
-            var list = __instance;
-            var unsortedTablets = list.tabletBlocks;
+            var unsortedTablets = __instance.tabletBlocks;
             var metadata = PlaceableMetadataList.Instance;
             if (!metadata || unsortedTablets == null || unsortedTablets.Length == 0)
                 return;
@@ -72,12 +71,12 @@ namespace ShulkerMod
             // live.
             if (detached) created.overlays.SetParent(cursorParent, false);
             created.name = "ShulkerProbability";
-            created.tabletBlockList = list;
+            created.tabletBlockList = __instance;
             created.displayedInList = true;
             created.InitializeSprites(pick, null);
             // Placed right after its template.
             tablets.Insert(insert + 1, created);
-            list.tabletBlocks = tablets.ToArray();
+            __instance.tabletBlocks = tablets.ToArray();
             Plugin.Log.LogInfo("Added Shulker to the Block Probability menu.");
         }
 

@@ -97,8 +97,7 @@ namespace ShulkerMod
             if (anims) anims.enabled = false;
 
             // brain creates a fresh body with sprite pool
-            var artSprites = ShulkerBrain.EnsureVisuals(created.transform, placeable);
-            placeable.ArtSprites = artSprites;
+            placeable.ArtSprites = ShulkerBrain.EnsureVisuals(created.transform, placeable);
 
             created.AddComponent<ShulkerBrain>();
 

@@ -149,19 +149,18 @@ namespace ShulkerMod
             appliedLift = lift;
             // World up is taken into each collider's own space, so scaled or rotated
             // colliders move the right way.
-            Vector2 worldUp = (Vector2)transform.TransformVector(Vector3.up);
+            Vector2 worldUp = transform.TransformVector(Vector3.up);
             int moved = 0, stretched = 0, kept = 0;
-            foreach (var info in solidBoxes)
+            foreach (var box in solidBoxes)
             {
-                if (!info.box) continue;
-                var box = info;
+                if (!box.box) continue;
                 if (lift > 0f && box.box.isTrigger)
                 {
                     box.box.size = box.size; box.box.offset = box.offset;
                     continue;
                 }
                 var cTr = box.box.transform;
-                Vector2 dir = (Vector2)cTr.InverseTransformVector(worldUp);
+                Vector2 dir = cTr.InverseTransformVector(worldUp);
                 float up = dir.magnitude;
                 if (up < 0.00001f) continue;
                 Vector2 unit = dir / up;
@@ -437,7 +436,7 @@ namespace ShulkerMod
         {
             seated = center;
             var outVec = (Vector2)outward;
-            var gap = (Vector2)center - support.ClosestPoint((Vector2)center);
+            var gap = (Vector2)center - support.ClosestPoint(center);
             float depth = Vector2.Dot(gap, outVec);
             // The nearest point must lie straight behind center, 0.2–0.8 tile deep, with less than
             // 0.01 tile of sideways offset. If center is inside the collider, the gap is zero and
@@ -532,7 +531,7 @@ namespace ShulkerMod
             var origin = transform.position + dir * 0.45f;
             var go = new GameObject("ShulkerBullet") { transform = { position = origin } };
             var bullet = go.AddComponent<ShulkerBullet>();
-            bullet.Init(this, t, (Vector2)dir);
+            bullet.Init(this, t, dir);
             Sounds.Play("shoot");
             bullets.Add(bullet);
         }

@@ -167,12 +167,10 @@ namespace ShulkerMod
         {
             launched = cannon;
             loading = null;
-            var launchVelocity = body.velocity;
-            float speed = Plugin.BulletSpeed.Value;
             // Keeps the cannon's launch direction but caps its speed. Homing waits 0.45 s, and for
             // 0.9 s this cannon neither reloads nor pops the bullet.
             body.velocity = commandedVelocity = Vector2.ClampMagnitude(
-                launchVelocity, FlightTuning.CannonSpeed(speed));
+                body.velocity, FlightTuning.CannonSpeed(Plugin.BulletSpeed.Value));
             coastUntil = age + FlightTuning.CannonCoastSeconds;
             muzzleGraceUntil = age + 0.9f;
             Plugin.Log.LogInfo("Native cannon fired: " + cannon.name);
@@ -253,7 +251,7 @@ namespace ShulkerMod
             if (++sparkCount % 3 == 0)
             {
                 var wobble = new Vector2(-dir.y, dir.x) * UnityEngine.Random.Range(-0.08f, 0.08f);
-                ShulkerParticle.Spawn((Vector3)((Vector2)transform.position - dir * 0.1f + wobble),
+                ShulkerParticle.Spawn((Vector2)transform.position - dir * 0.1f + wobble,
                     sr.sortingLayerName, 0.35f, 0.1f, 51);
             }
         }
