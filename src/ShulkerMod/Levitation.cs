@@ -81,10 +81,10 @@ static class Levitation
         // velocities.
         if (active.TryGetValue(ch, out var s)) { if (expires > s.expiry) s.expiry = expires; return; }
         var rb = ch.GetComponent<Rigidbody2D>();
-        float b = Plugin.BlockSize.Value;
+        float tile = Plugin.BlockSize.Value;
         s = new State { expiry = expires, rb = rb,
             vx = rb ? rb.velocity.x * 0.3f : 0f,
-            vy = Mathf.Max(rb ? rb.velocity.y : 0f, StartLiftTiles * b), savedGravityMult = gravMult(ch) };
+            vy = Mathf.Max(rb ? rb.velocity.y : 0f, StartLiftTiles * tile), savedGravityMult = gravMult(ch) };
         active[ch] = s;
         // Only the controlling side changes gravity, so End restores it only there too.
         if (Controls(ch)) { ch.ForceGravity(Modifiers.GravityType.ForceZero); ch.SetForcedGravityMultiplier(0f); }
@@ -133,9 +133,9 @@ static class Levitation
     internal static void AfterMove(Character ch)
     {
         if (!active.TryGetValue(ch, out var s)) return;
-        float b = Time.fixedDeltaTime;
+        float dt = Time.fixedDeltaTime;
         // Particles spawn every 0.15 s on every peer, before the control check.
-        if ((s.particleTimer -= b) <= 0f)
+        if ((s.particleTimer -= dt) <= 0f)
         {
             s.particleTimer = 0.15f;
             ShulkerParticle.Spawn(ch.transform.position + (Vector3)UnityEngine.Random.insideUnitCircle * 0.4f,
@@ -152,7 +152,7 @@ static class Levitation
         if (Mathf.Abs(holeX(ch)) > 0.0001f || Mathf.Abs(holeY(ch)) > 0.0001f)
         {
             s.vx = v.x;
-            s.vy = Rules.LiftVelocity(v.y / tile, b) * tile;
+            s.vy = Rules.LiftVelocity(v.y / tile, dt) * tile;
             return;
         }
         float desiredVertical = s.vy;
@@ -162,13 +162,13 @@ static class Levitation
             desiredVertical = affectedByImpulse(ch) ? v.y : Mathf.Min(v.y, Mathf.Max(s.vy, JumpCapTiles * tile));
         else if (v.y < s.vy - 0.5f * tile)
             desiredVertical = Mathf.Max(v.y, 0f);
-        s.vy = Rules.LiftVelocity(desiredVertical / tile, b) * tile;
+        s.vy = Rules.LiftVelocity(desiredVertical / tile, dt) * tile;
         // Dead zone is 0.1. Steering accelerates at 2.5 tiles/s² toward ±2.2 tiles/s, and without
         // steering the speed decays at 0.5 tiles/s².
         float steer = Mathf.Clamp(s.savedRight - s.savedLeft, -1f, 1f);
         float horizontal = Mathf.Abs(steer) > 0.1f
-            ? Mathf.MoveTowards(s.vx, steer * MaxSideSpeedTiles * tile, SideAccelTiles * tile * b)
-            : Mathf.MoveTowards(s.vx, 0f, SideDriftDecayTiles * tile * b);
+            ? Mathf.MoveTowards(s.vx, steer * MaxSideSpeedTiles * tile, SideAccelTiles * tile * dt)
+            : Mathf.MoveTowards(s.vx, 0f, SideDriftDecayTiles * tile * dt);
         // A jump of over 10 tiles/s in sideways speed is an outside push and is adopted. Near-zero
         // actual speed while tracking motion means a wall, so tracking stops.
         if (Mathf.Abs(v.x - s.vx) > 10f * tile) horizontal = v.x;

@@ -45,17 +45,17 @@ namespace ShulkerMod
             var template = tablets[insert];
             // The donor's overlays may live outside its tablet root; pull
             // them in for cloning, then put them back.
-            var cursor = template.overlays;
-            var cursorParent = cursor.parent;
-            var cursorSlot = cursor.GetSiblingIndex();
+            var overlays = template.overlays;
+            var overlaysParent = overlays.parent;
+            var overlaysSlot = overlays.GetSiblingIndex();
             // Overlays outside the tablet would not be cloned with it.
-            bool detached = !cursor.IsChildOf(template.transform);
+            bool detached = !overlays.IsChildOf(template.transform);
             TabletBlock created;
             // finally restores the donor's overlays even if Instantiate throws.
             try
             {
                 if (detached)
-                    cursor.SetParent(template.transform, false);
+                    overlays.SetParent(template.transform, false);
                 created = UnityEngine.Object.Instantiate(template,
                     template.transform.parent, false);
             }
@@ -63,13 +63,13 @@ namespace ShulkerMod
             {
                 if (detached)
                 {
-                    cursor.SetParent(cursorParent, false);
-                    cursor.SetSiblingIndex(cursorSlot);
+                    overlays.SetParent(overlaysParent, false);
+                    overlays.SetSiblingIndex(overlaysSlot);
                 }
             }
             // The clone's overlays came along as a child. Move them to where the donor's overlays
             // live.
-            if (detached) created.overlays.SetParent(cursorParent, false);
+            if (detached) created.overlays.SetParent(overlaysParent, false);
             created.name = "ShulkerProbability";
             created.tabletBlockList = __instance;
             created.displayedInList = true;

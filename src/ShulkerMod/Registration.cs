@@ -126,15 +126,15 @@ namespace ShulkerMod
                 foreach (var r in pick.GetComponentsInChildren<SpriteRenderer>(true))
                     if (r != pick.crossOut && r != pick.twitchLogo)
                     { r.enabled = false; r.sprite = null; }
-                var col = pick.ArtHolderTransform != null
+                var artParent = pick.ArtHolderTransform != null
                     ? pick.ArtHolderTransform : pick.transform;
                 // build the pickable's preview and match the donor's style
-                var colSource = pick.ArtSprites?.FirstOrDefault(
+                var styleSource = pick.ArtSprites?.FirstOrDefault(
                     s => s != null);
                 pick.ArtSprites = ShulkerBoxPreview.Create(
-                    pick, col, colSource, ShulkerArt.Pupils);
-                foreach (var mirror in pick.ArtSprites)
-                    ShulkerArt.MatchStyle(mirror, colSource);
+                    pick, artParent, styleSource, ShulkerArt.Pupils);
+                foreach (var layer in pick.ArtSprites)
+                    ShulkerArt.MatchStyle(layer, styleSource);
                 placeable.PickableBlock = pick;
                 // The pickable and the placeable use different keys, so they get different ids.
                 GiveUniqueAssetId(pick.gameObject, "uch.shulkermod/pickable");

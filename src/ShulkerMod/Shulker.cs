@@ -84,11 +84,11 @@ static class ProbePatch
         {
             var sb = new System.Text.StringBuilder();
             // A null prefab list is written as zero entries.
-            var metadata = __instance.allBlockPrefabs ?? new GameObject[0];
-            sb.AppendLine($"allBlockPrefabs: {metadata.Length}");
-            for (int i = 0; i < metadata.Length; i++)
+            var prefabs = __instance.allBlockPrefabs ?? new GameObject[0];
+            sb.AppendLine($"allBlockPrefabs: {prefabs.Length}");
+            for (int i = 0; i < prefabs.Length; i++)
             {
-                var go = metadata[i];
+                var go = prefabs[i];
                 if (!go) { sb.AppendLine($"[{i}] null"); continue; }
                 var p = go.GetComponent<Placeable>();
                 sb.Append($"[{i}] {go.name}");

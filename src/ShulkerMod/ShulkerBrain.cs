@@ -309,8 +309,8 @@ namespace ShulkerMod
             // Mixes the event seed, the home position in hundredths of a unit and a per-block
             // counter. The int products overflow routinely and wrap in an unchecked context. The
             // same events at the same home therefore reproduce the same search order.
-            int bucket = (eventSeed * 73856093) ^ (Mathf.RoundToInt(homePos.x * 100f) * 19349663) ^ (Mathf.RoundToInt(homePos.y * 100f) * 83492791) ^ (++teleportCount);
-            if (!TryFindSpot(new System.Random(bucket), out var pos, out var rot)) return; // stays put
+            int seed = (eventSeed * 73856093) ^ (Mathf.RoundToInt(homePos.x * 100f) * 19349663) ^ (Mathf.RoundToInt(homePos.y * 100f) * 83492791) ^ (++teleportCount);
+            if (!TryFindSpot(new System.Random(seed), out var pos, out var rot)) return; // stays put
             // Recorded before mounting so the next search favours spots away from here.
             previousLanding = transform.position;
             Burst(transform.position);
