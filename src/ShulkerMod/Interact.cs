@@ -27,7 +27,7 @@ static class Interact
 
 // Upstream owns projectile loading, timing, ballistics and recoil.
 [HarmonyPatch(typeof(AnimalCannon), "OnProjectileEnterTrigger")]
-static class NativeIntake
+static class CannonIntakePatch
 {
     /// <summary>
     /// Only a ShulkerBullet entering an active cannon is handed over. Upstream still does the
@@ -41,7 +41,7 @@ static class NativeIntake
 }
 
 [HarmonyPatch(typeof(AnimalCannon), "ShootProjectile")]
-static class NativeLaunch
+static class CannonLaunchPatch
 {
     static void Postfix(AnimalCannon __instance, Projectile __0)
     {

@@ -63,9 +63,9 @@ public sealed class Rules
     public static float LiftVelocity(float verticalSpeed, float stepSeconds)
     {
         float ascentFromHere = 2f - verticalSpeed;
-        float authorityInTheStep = 8f * Math.Max(0f, stepSeconds);
-        return verticalSpeed + Math.Max(-authorityInTheStep,
-            Math.Min(authorityInTheStep, ascentFromHere));
+        float maxChange = 8f * Math.Max(0f, stepSeconds);
+        return verticalSpeed + Math.Max(-maxChange,
+            Math.Min(maxChange, ascentFromHere));
     }
 
     public const float SteeringScale = 0.35f;
