@@ -251,28 +251,12 @@ static class Push
 public class BombKillzone : MonoBehaviour { }
 public class PunchingBlockProjectileStopper : MonoBehaviour { }
 
-/// <summary>Each Crumble() raises damageLevel; at DestroyedDamageLevel it falls, then goes.</summary>
+/// <summary>The block's crumbling state: damageLevel reaching DestroyedDamageLevel, or falling.</summary>
 public class CrumblingBlock : MonoBehaviour
 {
     public bool falling;
     public int damageLevel;
     public int DestroyedDamageLevel = 3;
-    float fallSpeed, fallTime;
-
-    public void Crumble()
-    {
-        if (falling) return;
-        if (++damageLevel >= DestroyedDamageLevel) falling = true;
-    }
-
-    void FixedUpdate()
-    {
-        if (!falling) return;
-        float dt = Time.fixedDeltaTime;
-        fallSpeed += 9.81f * dt;
-        transform.position += Vector3.down * fallSpeed * dt;
-        if ((fallTime += dt) >= 2f) Destroy(gameObject);
-    }
 }
 
 public class MultipiecePart : MonoBehaviour { }

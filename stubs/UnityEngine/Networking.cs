@@ -12,7 +12,6 @@ namespace UnityEngine.Networking
     public class NetworkIdentity : MonoBehaviour
     {
         [SerializeField] NetworkHash128 m_AssetId;
-        public NetworkHash128 assetId => m_AssetId;
     }
 
     public class NetworkBehaviour : MonoBehaviour

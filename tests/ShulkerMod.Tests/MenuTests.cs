@@ -38,8 +38,9 @@ public class MenuTests
         var pick = placeable.PickableBlock;
         Assert.Equal((placeable, n), (pick.placeablePrefab, pick.blockSerializeIndex));
         Assert.NotNull(pick.GetComponent<ShulkerBoxPreview>());
-        Assert.Equal(Md5("uch.shulkermod/placeable"), shulker.GetComponent<NetworkIdentity>().assetId.ToString());
-        Assert.Equal(Md5("uch.shulkermod/pickable"), pick.GetComponent<NetworkIdentity>().assetId.ToString());
+        var assetId = AccessTools.FieldRefAccess<NetworkIdentity, NetworkHash128>("m_AssetId");
+        Assert.Equal(Md5("uch.shulkermod/placeable"), assetId(shulker.GetComponent<NetworkIdentity>()).ToString());
+        Assert.Equal(Md5("uch.shulkermod/pickable"), assetId(pick.GetComponent<NetworkIdentity>()).ToString());
         Assert.Same(shulker, list.GetPrefab("Shulker"));
     }
 

@@ -343,7 +343,7 @@ public class PlayTests
         foreach (var loseIt in new Action<GameObject>[]
                  {
                      UnityEngine.Object.Destroy, go => go.SetActive(false),
-                     go => { for (int i = 0; i < 3; i++) go.GetComponent<CrumblingBlock>().Crumble(); },
+                     go => go.GetComponent<CrumblingBlock>().damageLevel = 3,
                      go => go.GetComponent<CrumblingBlock>().falling = true,
                  })
         {
